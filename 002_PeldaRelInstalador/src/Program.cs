@@ -2,11 +2,78 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.IO;
 using System.IO.Compression;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace PeldaRelInstalador
 {
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new Janela());
+        }
+
+        // Extrai o pacote, por cima do que houver, em cada pasta de versao do Revit em Addins.
+        // Sem pacote ou sem pasta de versao, falha.
+        internal static void Instalar(string pacote, string addins)
+        {
+            string[] versoes = Directory.Exists(addins) ? Directory.GetDirectories(addins) : new string[0];
+            if (!File.Exists(pacote)) throw new FileNotFoundException("Pacote não encontrado", pacote);
+            if (versoes.Length == 0) throw new DirectoryNotFoundException("Nenhuma versão do Revit em " + addins);
+            using (ZipArchive zip = ZipFile.OpenRead(pacote))
+                foreach (string versao in versoes)
+                    foreach (ZipArchiveEntry item in zip.Entries)
+                    {
+                        string destino = Path.Combine(versao, item.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(destino));
+                        if (item.Name.Length > 0) item.ExtractToFile(destino, true);
+                    }
+        }
+    }
+
+    // A janela: o botao, a barra e o selo, escondido ate a instalacao dar certo.
+    internal sealed class Janela : Form
+    {
+        private readonly Button instalar = new Button { Text = "Instalar", Bounds = new Rectangle(20, 20, 120, 34),
+            FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(250, 179, 39), ForeColor = Color.Black };
+        private readonly BarraCurto barra = new BarraCurto { Bounds = new Rectangle(20, 70, 380, 40) };
+        private readonly SeloInstalado selo = new SeloInstalado { Bounds = new Rectangle(20, 120, 240, 44), Visible = false };
+
+        public Janela()
+        {
+            Text = "PeldaRel - Instalador";
+            ClientSize = new Size(420, 180);
+            BackColor = Color.FromArgb(12, 18, 22);
+            ForeColor = Color.White;
+            Controls.AddRange(new Control[] { instalar, barra, selo });
+            instalar.Click += async (s, e) =>
+            {
+                instalar.Enabled = false;
+                selo.Esconder();
+                barra.Comecar();
+                string pacote = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PeldaRel.zip");
+                string addins = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                                             "Autodesk", "Revit", "Addins");
+                try
+                {
+                    await Task.Run(() => Program.Instalar(pacote, addins));
+                    barra.Concluir();
+                    selo.Mostrar();
+                }
+                catch
+                {
+                    barra.Falhar();
+                    instalar.Enabled = true;
+                }
+            };
+        }
+    }
+
     // Uma faixa que cresce da esquerda pra direita, sempre terminando numa ponta
     // brilhante. 0 a 1.
     internal sealed class BarraCurto : Control
