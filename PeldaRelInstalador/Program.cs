@@ -246,8 +246,8 @@ namespace PeldaRelInstalador
                 // Life is clamped so the alpha stays within 0-255. Green falls from 220 to 130 as
                 // the spark dies, shifting yellow toward orange.
                 int a = (int)(255 * Math.Max(0f, Math.Min(1f, f.Vida)));
-                using (var br = new Pen(Color.FromArgb(a, 255, 220 - (int)(90 * (1 - f.Vida)), 90), 1.6f))
-                    g.DrawLine(br, f.X, f.Y, f.X - f.Vx * 1.8f, f.Y - f.Vy * 1.8f);
+                using (var pen = new Pen(Color.FromArgb(a, 255, 220 - (int)(90 * (1 - f.Vida)), 90), 1.6f))
+                    g.DrawLine(pen, f.X, f.Y, f.X - f.Vx * 1.8f, f.Y - f.Vy * 1.8f);
             }
 
             string txt = estado == 2 ? "Concluído  ✓" : estado == 3 ? "Não concluído" : (int)Math.Round(mostrado * 100) + "%";
@@ -341,13 +341,13 @@ namespace PeldaRelInstalador
                 // k runs from 0 to 1 between t 0.45 and 0.8. At t = 0.625, k = 0.5 and the first
                 // stroke is complete.
                 float k = Math.Min(1f, (t - 0.45f) / 0.35f);              // ate 0.8
-                var un = new PointF(cx - 7, cy + 1); var dois = new PointF(cx - 2, cy + 6);
+                var um = new PointF(cx - 7, cy + 1); var dois = new PointF(cx - 2, cy + 6);
                 var tres = new PointF(cx + 8, cy - 6);
                 using (var pen = new Pen(Teal, 3.2f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 {
                     // 1a pernada na primeira metade, 2a pernada na segunda
                     float p1 = Math.Min(1f, k * 2f), p2 = Math.Max(0f, k * 2f - 1f);
-                    g.DrawLine(pen, un, new PointF(un.X + (dois.X - un.X) * p1, un.Y + (dois.Y - un.Y) * p1));
+                    g.DrawLine(pen, um, new PointF(um.X + (dois.X - um.X) * p1, um.Y + (dois.Y - um.Y) * p1));
                     if (p2 > 0) g.DrawLine(pen, dois, new PointF(dois.X + (tres.X - dois.X) * p2, dois.Y + (tres.Y - dois.Y) * p2));
                 }
             }
