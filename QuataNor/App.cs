@@ -131,10 +131,10 @@ namespace QuataNor
         {
             string dir = Path.GetDirectoryName(typeof(Real).Assembly.Location);
             string cifrada = Path.Combine(dir, "PeldaRel.bin");
-            string llana = Path.Combine(dir, "PeldaRel.dll");
+            string plana = Path.Combine(dir, "PeldaRel.dll");
             // When both files are present, the .bin file wins over the .dll.
             bool usarCifrada = File.Exists(cifrada);
-            string arquivo = usarCifrada ? cifrada : llana;
+            string arquivo = usarCifrada ? cifrada : plana;
             var quando = File.GetLastWriteTimeUtc(arquivo);
             // Any change to the write time triggers a reload, not only a newer one. Loading from
             // bytes keeps no lock on the file, so it can be replaced while the application runs.
